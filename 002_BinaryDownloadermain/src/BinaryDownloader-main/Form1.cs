@@ -951,6 +951,70 @@ namespace Download_Utility
 
             SerialPortInitTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
+
+        /// <summary>
+        /// Sends the monitor loader image that ships beside the program in 1024-byte blocks:
+        /// STX, sequence number, its complement, the data (the last block padded with zeros), 0xAA 0x55; EOT after the last.
+        /// Raised through DownloadEventHandler once the device answers "G" to the name "MonitorLoader".
+        /// </summary>
+        public void DownloadHandler(object sender, EventArgs e)
+        {
+            FileStream dwld;
+            try
+            {
+                dwld = new FileStream(Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), "MonitorLoader.hex"), FileMode.Open, FileAccess.Read);
+            }
+            catch (Exception ex)
+            {
+                MyMessageBox.ShowBox(ex.Message, "File Error");
+                return;
+            }
+
+            byte[] Buffer2 = new byte[1024];
+            byte[] xmdmOut = new byte[3];
+            byte[] xmdmEnd = { 0xAA, 0x55 };
+            byte SNo = 0x01;		//	YMODEM Block Seq. No. Start at 1
+
+            try
+            {
+                using (dwld)
+                {
+                    BinaryReader reader = new BinaryReader(dwld);
+
+                    progressBarDownload.Invoke(this.SetProgressDelegate, 0);
+                    progressBarDownload.Invoke(this.SetProgressRangeDelegate, dwld.Length);
+                    lineCount = 0;
+
+                    while (dwld.Position < dwld.Length)
+                    {
+                        //Block header: STX, sequence number, complement of sequence number
+                        xmdmOut[0] = 0x02;
+                        xmdmOut[1] = SNo;
+                        xmdmOut[2] = (byte)~SNo;
+
+                        byte[] Buffer = reader.ReadBytes(1024);
+                        lineCount += Buffer.Count(b => b == (byte)'S');
+
+                        serialPort.Write(xmdmOut, 0, 3);
+                        Array.Clear(Buffer2, 0, 1024);
+                        Array.Copy(Buffer, Buffer2, Buffer.Length);
+                        serialPort.Write(Buffer2, 0, 1024);
+                        serialPort.Write(xmdmEnd, 0, 2);
+
+                        progressBarDownload.Invoke(this.ProgressStepDelegate, dwld.Position);
+                        SNo++;
+                    }
+
+                    //End of transmission
+                    serialPort.Write(new byte[] { 0x04 }, 0, 1);
+                }
+                buttonDownload.Invoke(this.ControlEnableDelegate, new object[] { true });
+            }
+            catch (Exception ex)
+            {
+                MyMessageBox.ShowBox("Error: Could not read file from disk. Original error: " + ex.Message);
+            }
+        }
         #endregion
 
         #region Events to modify Controls
@@ -959,6 +1023,7 @@ namespace Download_Utility
         /// </summary>
         /// <param name="bValue">true - enable the Run/Cancel button, false - disable it</param>
         public delegate void ControlEnablePtr(Boolean bValue);
+        public delegate void ConsoleWritePtr(string newText);
         void SetButtonState(Boolean bValue)
         {
             buttonDownload.Enabled = bValue;
@@ -978,6 +1043,11 @@ namespace Download_Utility
             Pen p = new Pen(btn.BackColor);
             e.Graphics.DrawRectangle(p, new Rectangle(this.Location, this.Size));
             p.Dispose();
+
+        }
+
+        private void labelVersion_Click(object sender, EventArgs e)
+        {
 
         }
 
