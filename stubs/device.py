@@ -5,6 +5,10 @@ earth station with its TSS_MON monitor, or a handheld): hardware that can't be h
 It makes a pseudo-terminal, keeps its own end open, links the other end under a name that the
 programs list (default /dev/ttyUSB0) and answers as the device does, in the mode it is given:
   cotp, mpt, cotm, monitor   the Download Utility's four downloads
+  handheld                   the Monitor Loader's update: the loader's transfer, then the
+                             handheld's menus (a screen is 0xFC and 33 characters; after each
+                             0xFC it waits for a key, code and complement, and shows the screen
+                             that the key leads to) until the new monitor answers
 Each transfer's blocks are checked (STX, sequence number, complement, 0xAA 0x55, then EOT),
 and the image received is written to OUT/<the name the program sent>.
 Exit status 0 when the run went as the device expects it to, 1 otherwise."""
@@ -58,10 +62,10 @@ class Device:
         self.send(text)
 
     def answer_crs_until(self, prompt, command):
-        """Answers each CR with the prompt until the command byte comes."""
+        """Answers each CR or LF with the prompt until the command byte comes."""
         while True:
             byte = self.take(1)
-            if byte == b"\r":
+            if byte in b"\r\n":
                 self.send(prompt)
             elif byte == command:
                 return
@@ -102,21 +106,73 @@ class Device:
         self.send(b"\r\n" + count.encode() + b" OK\r\n")
         self.send(last, 3.5)  # the program waits 2 s and reopens at 9600 first
 
+    def key(self):
+        """Starts a screen with 0xFC; returns the key pressed then (code and complement), or None."""
+        self.send(b"\xfc", 0.2)
+        if not (self.buf or self.fill(1.5)):
+            return None
+        key = self.take(2)
+        if key[1] != (~key[0] & 0xFF):
+            raise SystemExit("device: bad key %r" % key)
+        return key[0]
+
+    def handheld(self):
+        """The handheld's menus, from the running monitor to SET TEST, RUN NOW, and the new monitor."""
+        shown, code = "monitor", 0
+        while True:
+            key = self.key()
+            if key is not None:
+                self.log("key 0x%02X on %s" % (key, shown))
+            if key is None:
+                pass
+            elif key == 0x02:
+                shown, code = "code", 0
+            elif shown == "code" and key == 0x20:
+                code += 1
+            elif shown == "code" and key == 0x08 and code == 13:
+                shown = "accepted"
+            elif shown == "accepted" and key == 0x04:
+                shown = "cancel"
+            elif shown == "cancel" and key == 0x20:
+                shown = "run"
+            elif shown == "run" and key == 0x08:
+                break
+            else:
+                raise SystemExit("device: key 0x%02X not expected on %s" % (key, shown))
+            text = {"monitor": "TSS_MON   MonLoad Ver 1.0",
+                    "code": "TECH SETUP Code  %02d" % code,
+                    "accepted": "TECH SETUP Code  13 accepted",
+                    "cancel": "SET TEST  Load Monitor   cancel",
+                    "run": "SET TEST  Load Monitor  RUN NOW"}[shown]
+            # after a key the program sleeps up to 700 ms before it reads on
+            self.send(text.ljust(33).encode(), 0.1 if key is None else 1.0)
+        self.send(b"\r\nPC TEST\r\n")
+        self.until(b"U")
+        self.key()
+        self.send(b"TSS_MON   MonLoad Ver 2.4  S/N #1", 0.1)
+
 
 def main():
     parser = argparse.ArgumentParser(description=__doc__.split("\n\n")[0])
-    parser.add_argument("mode", choices=["cotp", "mpt", "cotm", "monitor"])
+    parser.add_argument("mode", choices=["cotp", "mpt", "cotm", "monitor", "handheld"])
     parser.add_argument("--link", default="/dev/ttyUSB0", help="the port name to link to the pseudo-terminal")
     parser.add_argument("--out", default=".", help="folder for the images received")
     args = parser.parse_args()
     device = Device(args.link, args.out)
     device.log("%s on %s (%s)" % (args.mode, args.link, os.ttyname(device.slave)))
     try:
-        if args.mode == "cotm":
-            device.prompt_until_cr(b"\r\nMONITOR CHECK\r\n")
+        if args.mode == "handheld":
+            device.until(b"\r")  # the Monitor Loader sends a CR 5 s after it opens the port
+            device.send(b"\r\nTSS_MON>")
+            device.answer_crs_until(b"\r\nTSS_MON>", b"L")
+            device.receive()
+            device.send(b"\r\nDONE\r\n")
+            device.send(b"\r\nLOADER RUNNING\r\n", 1.0)
+            time.sleep(3.5)  # the program waits 2 s and reopens at 9600
+            device.handheld()
         else:
-            device.prompt_until_cr(b"\r\nTSS_MON>")
-        device.load(b"\r\nTSS_MON>", b"\r\nTEST\r\n" if args.mode == "mpt" else b"\r\nREADY\r\n")
+            device.prompt_until_cr(b"\r\nMONITOR CHECK\r\n" if args.mode == "cotm" else b"\r\nTSS_MON>")
+            device.load(b"\r\nTSS_MON>", b"\r\nTEST\r\n" if args.mode == "mpt" else b"\r\nREADY\r\n")
         if args.mode == "monitor":
             # the handheld, set to SET TEST->Load Monitor, at 38400
             device.prompt_until_cr(b"\r\nMonitor>")
