@@ -962,7 +962,7 @@ namespace Download_Utility
             FileStream dwld;
             try
             {
-                dwld = new FileStream(Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), "MonitorLoader.hex"), FileMode.Open, FileAccess.Read);
+                dwld = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MonitorLoader.hex"), FileMode.Open, FileAccess.Read);
             }
             catch (Exception ex)
             {
