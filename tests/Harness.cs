@@ -86,7 +86,9 @@ namespace QuameRa.Tests
         {
             Form[] before = Forms();
             mains.Add(Tuple.Create(form1.Assembly.EntryPoint, ended));
-            Form = Harness.Until(() => Forms().FirstOrDefault(f => f.GetType() == form1 && f.Visible && !before.Contains(f)), 20000);
+            Form = Harness.Until(() => Forms().FirstOrDefault(f => f.GetType() == form1 && !before.Contains(f)), 20000);
+            FieldInfo shown = typeof(Form).GetField("shown_raised", BindingFlags.Instance | BindingFlags.NonPublic); // after Load
+            Harness.Until(() => (bool)shown.GetValue(Form), 20000);
         }
 
         static Form[] Forms()
