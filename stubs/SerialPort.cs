@@ -12,20 +12,8 @@ using System.Threading;
 
 namespace System.IO.Ports
 {
-    public enum SerialData { Chars = 1, Eof = 2 }
-    public enum SerialError { RXOver = 1, Overrun = 2, RXParity = 4, Frame = 8, TXFull = 256 }
-
-    public class SerialDataReceivedEventArgs : EventArgs
-    {
-        public SerialDataReceivedEventArgs(SerialData eventType) { EventType = eventType; }
-        public SerialData EventType { get; private set; }
-    }
-
-    public class SerialErrorReceivedEventArgs : EventArgs
-    {
-        public SerialErrorReceivedEventArgs(SerialError eventType) { EventType = eventType; }
-        public SerialError EventType { get; private set; }
-    }
+    public class SerialDataReceivedEventArgs : EventArgs { }
+    public class SerialErrorReceivedEventArgs : EventArgs { }
 
     public delegate void SerialDataReceivedEventHandler(object sender, SerialDataReceivedEventArgs e);
     public delegate void SerialErrorReceivedEventHandler(object sender, SerialErrorReceivedEventArgs e);
@@ -138,7 +126,7 @@ namespace System.IO.Ports
                 }
                 SerialDataReceivedEventHandler handler = DataReceived;
                 if (n > 0 && handler != null)
-                    handler(this, new SerialDataReceivedEventArgs(SerialData.Chars));
+                    handler(this, new SerialDataReceivedEventArgs());
             }
             close(reading.Fd);
         }

@@ -81,7 +81,7 @@ namespace QuameRa.Tests
                 Action seen = () => { string c = window.Get<Button>("buttonDownload").Text; if (!captions.Contains(c)) captions.Add(c); };
                 window.On(() => { seen(); Timer watch = new Timer { Interval = 50 }; watch.Tick += (s, e) => seen(); watch.Start(); return 0; });
                 window.Click("buttonDownload");
-                Assert.Equal(": Monitor Load Completed!!!", window.Answer());
+                Assert.Equal(": Monitor Load Completed!!!", window.Answer(() => window.On(() => { seen(); return 0; })));
                 Assert.True(window.Exited(5000));
                 Assert.Equal(new[] { "Start Monitor Update", "Waiting for ACU...", "Updating Loader...", "Updating Monitor...", "Done" }, captions);
                 device.AssertDone();
