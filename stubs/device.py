@@ -24,7 +24,7 @@ class Device:
         if os.path.lexists(link):
             os.remove(link)
         os.symlink(os.ttyname(self.slave), link)
-        self.link, self.out, self.buf = link, out, b""
+        self.out, self.buf = out, b""
 
     def log(self, text):
         print("device: " + text, file=sys.stderr, flush=True)
