@@ -127,6 +127,10 @@ namespace QuameRa.Tests
             using (Window window = Start("Monitor", "38400", monitor))
             {
                 window.Click("buttonDownload");
+                window.Pick(null); // no loader chosen: nothing starts
+                Assert.True(window.On(() => window.Get<Button>("buttonDownload").Enabled), "a download started");
+
+                window.Click("buttonDownload");
                 Assert.Equal("Select Monitor Loader Program", window.Pick(loader).Title);
                 Assert.Equal("Load Monitor: Choose SET TEST->Load Monitor on the handheld.", window.Answer());
                 Assert.Equal("Load Status: Software Load Completed!!!", window.Answer());

@@ -136,13 +136,16 @@ namespace QuameRa.Tests
             return text;
         }
 
-        /// <summary>Types a file name into the open file dialog and presses Open; returns the dialog.</summary>
+        /// <summary>Types a file name into the open file dialog and presses Open, or for null presses Cancel; returns the dialog.</summary>
         public FileDialog Pick(string fileName)
         {
             Form form = Dialog(f => f.GetType().Name == "DialogForm");
             FileDialog dialog = (FileDialog)form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
             Func<string, Control> part = name => (Control)typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            form.BeginInvoke((Action)(() => { part("fileNameComboBox").Text = fileName; ((Button)part("openSaveButton")).PerformClick(); }));
+            if (fileName == null)
+                form.BeginInvoke((Action)(() => ((Button)part("cancelButton")).PerformClick()));
+            else
+                form.BeginInvoke((Action)(() => { part("fileNameComboBox").Text = fileName; ((Button)part("openSaveButton")).PerformClick(); }));
             Harness.Until(() => form.IsDisposed || !form.Visible, 10000);
             return dialog;
         }

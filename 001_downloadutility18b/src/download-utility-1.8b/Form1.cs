@@ -203,6 +203,10 @@ namespace Download_Utility
                 {
                     fileName = dlg.FileName;
                 }
+                else
+                {
+                    return;
+                }
             }
             else
             {
