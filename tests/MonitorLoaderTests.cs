@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using Form1 = MonitorLoader::Download_Utility.Form1;
@@ -80,6 +81,11 @@ namespace QuameRa.Tests
                 List<string> captions = new List<string>();
                 Action seen = () => { string c = window.Get<Button>("buttonDownload").Text; if (!captions.Contains(c)) captions.Add(c); };
                 window.On(() => { seen(); Timer watch = new Timer { Interval = 50 }; watch.Tick += (s, e) => seen(); watch.Start(); return 0; });
+                // an earlier try on a port that failed to open with an I/O error
+                object port = window.Get<object>("serialPort");
+                port.GetType().GetProperty("PortName").SetValue(port, "/dev/ttyUSB-none");
+                window.Form.BeginInvoke((Action)(() => window.Form.GetType().GetMethod("OpenSerialPort", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window.Form, null)));
+                Assert.StartsWith("Port Open Error: (Unknown Error) ", window.Answer());
                 window.Click("buttonDownload");
                 Assert.Equal(": Monitor Load Completed!!!", window.Answer(() => window.On(() => { seen(); return 0; })));
                 Assert.True(window.Exited(5000));

@@ -875,6 +875,11 @@ namespace Download_Utility
                 }
                 if (!serialPort.IsOpen)
                 {
+                    // put back the handlers that an earlier failed open took off, once only
+                    serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    serialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    serialPort.ErrorReceived -= new SerialErrorReceivedEventHandler(ErrorReceivedHandler);
+                    serialPort.ErrorReceived += new SerialErrorReceivedEventHandler(ErrorReceivedHandler);
                     serialPort.Open();
                      
                 }
