@@ -142,10 +142,12 @@ namespace QuameRa.Tests
             Form form = Dialog(f => f.GetType().Name == "DialogForm");
             FileDialog dialog = (FileDialog)form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
             Func<string, Control> part = name => (Control)typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            if (fileName == null)
-                form.BeginInvoke((Action)(() => ((Button)part("cancelButton")).PerformClick()));
-            else
-                form.BeginInvoke((Action)(() => { part("fileNameComboBox").Text = fileName; ((Button)part("openSaveButton")).PerformClick(); }));
+            form.BeginInvoke((Action)(() =>
+            {
+                if (fileName != null)
+                    part("fileNameComboBox").Text = fileName;
+                ((Button)part(fileName == null ? "cancelButton" : "openSaveButton")).PerformClick();
+            }));
             Harness.Until(() => form.IsDisposed || !form.Visible, 10000);
             return dialog;
         }
