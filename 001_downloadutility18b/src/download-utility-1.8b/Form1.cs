@@ -38,7 +38,7 @@ namespace Download_Utility
         //Returned download file
         string fileName;
         //Returned monitor file
-        string fileName2;
+        string monitorFileName;
         //Control Writing to Terminal window
         bool bWriteEnabled = true;
         //Event Handler Declarations
@@ -144,7 +144,7 @@ namespace Download_Utility
                 if(nAntType != AntennaType.Monitor)
                     fileName = dlg.FileName;
                 else
-                    fileName2 = dlg.FileName;
+                    monitorFileName = dlg.FileName;
             }
         }
  
@@ -229,7 +229,7 @@ namespace Download_Utility
             }
 
             if(nAntType == AntennaType.Monitor)
-                fileName2 = textBoxFilename.Text;
+                monitorFileName = textBoxFilename.Text;
             else
                 fileName = textBoxFilename.Text;
 
@@ -654,7 +654,7 @@ namespace Download_Utility
                                 }
 
                                 byteQueue = string.Empty;
-                                fileName = fileName2;
+                                fileName = monitorFileName;
                                 bWriteEnabled = false;
                             }
                         }
