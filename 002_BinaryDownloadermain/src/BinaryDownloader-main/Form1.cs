@@ -45,7 +45,7 @@ namespace Download_Utility
         public ConsoleWritePtr ConsoleWriteDelegate;
         private System.Threading.TimerCallback tcb;
         public System.Threading.Timer SerialPortInitTimer;
-        private EventHandler c;
+        private EventHandler downloadEvent;
         private static System.Timers.Timer aTimer;
         private bool serialPortIsReady;
 
@@ -229,13 +229,13 @@ namespace Download_Utility
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                c += value;
+                downloadEvent += value;
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                c -= value;
+                downloadEvent -= value;
             }
         }
 
@@ -502,11 +502,11 @@ namespace Download_Utility
 
 
 
-                        if (c != null)
+                        if (downloadEvent != null)
                         {
 
                             buttonDownload.Invoke(this.StartButtonCaptionDelegate, new object[] { "Updating Loader..." });
-                            c(this, EventArgs.Empty);
+                            downloadEvent(this, EventArgs.Empty);
 
                              
 
