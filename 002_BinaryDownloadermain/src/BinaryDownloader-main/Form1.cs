@@ -250,7 +250,6 @@ namespace Download_Utility
         /// <param name="e">The error receive event</param>
         private void ErrorReceivedHandler(object sender, SerialErrorReceivedEventArgs e)
         {
-            SerialPort sp = (SerialPort)sender;
         }
 
         /// <summary>
@@ -348,8 +347,7 @@ namespace Download_Utility
                 int q = arrayQueue.Length;
                 for (i = 0; i < q; i++)
                 {
-                    byte a = arrayQueue.ElementAt(i);
-                    if (a == eChar)
+                    if (arrayQueue[i] == eChar)
                     {
                         serialPort.Write(button, 0, 2);
                         if (button[0] == 0x20 || button[0] == 0x04)
@@ -375,17 +373,15 @@ namespace Download_Utility
                 int q = arrayQueue.Length;
                 for (i = 0; i < q; i++)
                 {
-                    byte a = arrayQueue.ElementAt(i);
-                    if (a == eChar)
+                    if (arrayQueue[i] == eChar)
                     {
-                        int start = i;
                         byte[] bb = new byte[0];
-                        int sz = arrayQueue.Length - start;
+                        int sz = arrayQueue.Length - i;
                         Array.Resize(ref bb, sz);
 
 
 
-                        Array.Copy(arrayQueue, start, bb, 0, sz);
+                        Array.Copy(arrayQueue, i, bb, 0, sz);
 
                         Array.Resize(ref arrayQueue, sz);
 
@@ -998,7 +994,7 @@ namespace Download_Utility
                         xmdmOut[2] = (byte)~SNo;
 
                         byte[] Buffer = reader.ReadBytes(1024);
-                        lineCount += Buffer.Count(b => b == (byte)'S');
+                        lineCount += Buffer.Count(b => b == 'S');
 
                         serialPort.Write(xmdmOut, 0, 3);
                         Array.Clear(Buffer2, 0, 1024);
